@@ -108,8 +108,7 @@ namespace OrientationFilter
         /// <summary>
         /// Runs a two-stage fit. A nine-term fit of pᵀAp + 2bᵀp = 1 locates the centre, the samples
         /// are shifted by it, and a six-term fit of the shifted samples gives the shape matrix,
-        /// whose scaled square root becomes WinvMatrix. The inputs must hold at least mMx.Length
-        /// items.
+        /// whose scaled square root becomes WinvMatrix. tmpY and tmpZ need tmpX.Length items.
         /// </summary>
         public void CalibrationFreescale(double[] tmpX, double[] tmpY, double[] tmpZ)
         {
@@ -117,7 +116,7 @@ namespace OrientationFilter
             double[] cmpY = new double[tmpY.Length];
             double[] cmpZ = new double[tmpZ.Length];
 
-            for (int i = 0; i < this.mMx.Length; i++)
+            for (int i = 0; i < tmpX.Length; i++)
             {
                 cmpX[i] = tmpX[i];
                 cmpY[i] = tmpY[i];
@@ -156,17 +155,17 @@ namespace OrientationFilter
             mB[1, 0] = matA[7, 0];
             mB[2, 0] = matA[8, 0];
 
-            // This equals the negative of the centre, which is why the loop below adds it; e.g. a
-            // centre at (5, 0, 0) moves the sample (7, 0, 0) to (2, 0, 0).
-            this.OffsetMatrix = mA.SubMatrix(0, 3, 0, 3).Inverse() * mB; //Corrects for Bias.
+            // This is the centre, which the loop below subtracts; e.g. a centre at (5, 0, 0) moves
+            // the sample (7, 0, 0) to (2, 0, 0).
+            this.OffsetMatrix = -(mA.SubMatrix(0, 3, 0, 3).Inverse() * mB); //Corrects for Bias.
 
             // Correct the measurements:
             //    meas_cor_vector = meas_vector - center'
             for (int i = 0; i < cmpX.Length; i++)
             {
-                cmpX[i] += this.OffsetMatrix[0, 0];
-                cmpY[i] += this.OffsetMatrix[1, 0];
-                cmpZ[i] += this.OffsetMatrix[2, 0];
+                cmpX[i] -= this.OffsetMatrix[0, 0];
+                cmpY[i] -= this.OffsetMatrix[1, 0];
+                cmpZ[i] -= this.OffsetMatrix[2, 0];
             }
 
             // Figure out the transformation matrix.
@@ -227,7 +226,7 @@ namespace OrientationFilter
         /// <summary>
         /// Runs the same eigenvector quadric fit as DynamicMagCalibration but stores every result
         /// unconditionally: the centre in OffsetMatrix, the error in FitErrorPercentage and the
-        /// square root of Q in WinvMatrix. The inputs must hold at least mMx.Length items.
+        /// square root of Q in WinvMatrix. tmpY and tmpZ need tmpX.Length items.
         /// </summary>
         public void TenParameterCalibration(double[] tmpX, double[] tmpY, double[] tmpZ)
         {
@@ -237,7 +236,7 @@ namespace OrientationFilter
             double[] cmpY = new double[tmpY.Length];
             double[] cmpZ = new double[tmpZ.Length];
 
-            for (int i = 0; i < this.mMx.Length; i++)
+            for (int i = 0; i < tmpX.Length; i++)
             {
                 cmpX[i] = tmpX[i];
                 cmpY[i] = tmpY[i];
@@ -547,7 +546,7 @@ namespace OrientationFilter
             double[] cmpY = new double[tmpY.Length];
             double[] cmpZ = new double[tmpZ.Length];
 
-            for (int i = 0; i < this.mMx.Length; i++)
+            for (int i = 0; i < tmpX.Length; i++)
             {
                 cmpX[i] = tmpX[i];
                 cmpY[i] = tmpY[i];
@@ -581,17 +580,17 @@ namespace OrientationFilter
             mB[1, 0] = matA[7, 0];
             mB[2, 0] = matA[8, 0];
 
-            // As in CalibrationFreescale this is the negated centre, and it is written to the
-            // object, replacing any offset left by an earlier fit.
-            OffsetMatrix = mA.SubMatrix(0, 3, 0, 3).Inverse() * mB; //Corrects for Bias.
+            // As in CalibrationFreescale this is the centre, and it is written to the object,
+            // replacing any offset left by an earlier fit.
+            OffsetMatrix = -(mA.SubMatrix(0, 3, 0, 3).Inverse() * mB); //Corrects for Bias.
 
             // Correct the measurements:
             //    meas_cor_vector = meas_vector - center'
             for (int i = 0; i < cmpX.Length; i++)
             {
-                cmpX[i] += OffsetMatrix[0, 0];
-                cmpY[i] += OffsetMatrix[1, 0];
-                cmpZ[i] += OffsetMatrix[2, 0];
+                cmpX[i] -= OffsetMatrix[0, 0];
+                cmpY[i] -= OffsetMatrix[1, 0];
+                cmpZ[i] -= OffsetMatrix[2, 0];
             }
 
             // Figure out the transformation matrix.

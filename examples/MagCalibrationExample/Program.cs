@@ -48,9 +48,8 @@ Console.WriteLine($"GenerateCorrectionFactors FitErrorPercentage: {calibration.F
 for (int i = 0; i < 3; i++)
 {
     double x = xs[i], y = ys[i], z = zs[i];
-    double before = Math.Sqrt(x * x + y * y + z * z);
     routine.CalibrateVals(ref x, ref y, ref z);
-    Console.WriteLine($"CalibrateVals {Vec(xs[i], ys[i], zs[i])} |{before:F2}| -> {Vec(x, y, z)} |{Math.Sqrt(x * x + y * y + z * z):F4}|");
+    Console.WriteLine($"CalibrateVals {Vec(xs[i], ys[i], zs[i])} |{Norm(xs[i], ys[i], zs[i]):F2}| -> {Vec(x, y, z)} |{Norm(x, y, z):F4}|");
 }
 
 var dynamic = new DynamicMagCalibration();
@@ -60,8 +59,9 @@ double dx = xs[0], dy = ys[0], dz = zs[0];
 dynamic.CalibrateVals(ref dx, ref dy, ref dz);
 Console.WriteLine($"DynamicMagCalibration CalibrateVals {Vec(xs[0], ys[0], zs[0])} -> {Vec(dx, dy, dz)}");
 
-double[] magnitudes = rows.Select(r => Math.Sqrt(r[0] * r[0] + r[1] * r[1] + r[2] * r[2])).ToArray();
+double[] magnitudes = rows.Select(r => Norm(r[0], r[1], r[2])).ToArray();
 Console.WriteLine($"Median magnitude (QuickSelect): {StatisticalUtils.QuickSelect(magnitudes, magnitudes.Length / 2):F2}");
 
+static double Norm(double x, double y, double z) => Math.Sqrt(x * x + y * y + z * z);
 static string Vec(double x, double y, double z) => FormattableString.Invariant($"({x:F4}, {y:F4}, {z:F4})");
 static string Col(Matrix<double> m) => Vec(m[0, 0], m[1, 0], m[2, 0]);

@@ -28,8 +28,7 @@ namespace OrientationFilter.Tests
 
             Fit(calibration, Samples.Centre, Samples.Axes, calibration.FitErrorPercentage);
 
-            for (int k = 0; k < 3; k++)
-                Assert.Equal(Samples.Centre[k], calibration.OffsetMatrix[k, 0], 0.1);
+            Samples.AssertCentre(calibration.OffsetMatrix.Column(0).ToArray());
             Assert.InRange(calibration.FitErrorPercentage, 0, 0.5);
             Assert.True(File.Exists($"CalibrationLog-{DateTime.Now:yyyy-MM-dd}.txt"));
 

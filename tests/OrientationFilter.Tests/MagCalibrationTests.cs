@@ -1,18 +1,11 @@
 using System;
 using System.Linq;
-using MathNet.Numerics.LinearAlgebra;
 using Xunit;
 
 namespace OrientationFilter.Tests
 {
     public class MagCalibrationTests
     {
-        static void AssertCentre(Matrix<double> offset)
-        {
-            for (int k = 0; k < 3; k++)
-                Assert.Equal(Samples.Centre[k], offset[k, 0], 0.1);
-        }
-
         // Calibrates every sample through the interface and returns the magnitudes.
         static double[] CalibratedMagnitudes(ICalibrationRoutine routine, double[] x, double[] y, double[] z)
         {
@@ -33,7 +26,7 @@ namespace OrientationFilter.Tests
 
             routine.GenerateCorrectionFactors();
 
-            AssertCentre(calibration.OffsetMatrix);
+            Samples.AssertCentre(calibration.OffsetMatrix.Column(0).ToArray());
             Assert.InRange(calibration.FitErrorPercentage, 0, 0.5);
             double[] radii = CalibratedMagnitudes(routine, x, y, z);
             Assert.InRange(radii.Max() / radii.Min(), 1, 1.01);
@@ -47,7 +40,7 @@ namespace OrientationFilter.Tests
 
             calibration.CalibrationFreescale(x, y, z);
 
-            AssertCentre(calibration.OffsetMatrix);
+            Samples.AssertCentre(calibration.OffsetMatrix.Column(0).ToArray());
             double meanAxis = Math.Pow(50 * 40 * 60, 1.0 / 3);
             foreach (double radius in CalibratedMagnitudes(calibration, x, y, z))
                 Assert.Equal(meanAxis, radius, 0.3);
@@ -64,7 +57,7 @@ namespace OrientationFilter.Tests
             calibration.TenParameterCalibration(x, y, z);
 
             Assert.Equal(trimmedError, calibration.FitErrorPercentage, trimmedError * 0.2);
-            AssertCentre(calibration.OffsetMatrix);
+            Samples.AssertCentre(calibration.OffsetMatrix.Column(0).ToArray());
         }
 
         [Fact]
@@ -75,8 +68,7 @@ namespace OrientationFilter.Tests
 
             calibration.CalibrationLi();
 
-            for (int k = 0; k < 3; k++)
-                Assert.Equal(Samples.Centre[k], calibration.Bias[k], 0.1);
+            Samples.AssertCentre(calibration.Bias);
         }
 
         [Fact]

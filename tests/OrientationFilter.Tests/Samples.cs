@@ -3,6 +3,7 @@
  * semi-axes, plus uniform noise from a fixed seed.
  */
 using System;
+using Xunit;
 
 namespace OrientationFilter.Tests
 {
@@ -30,6 +31,12 @@ namespace OrientationFilter.Tests
                     p[k][i] = r[k, 0] * u[0] + r[k, 1] * u[1] + r[k, 2] * u[2] + centre[k] + noise * (2 * random.NextDouble() - 1);
             }
             return (p[0], p[1], p[2]);
+        }
+
+        public static void AssertCentre(double[] fitted)
+        {
+            for (int k = 0; k < 3; k++)
+                Assert.Equal(Centre[k], fitted[k], 0.1);
         }
 
         public static double Magnitude(double x, double y, double z) => Math.Sqrt(x * x + y * y + z * z);

@@ -197,8 +197,9 @@ namespace OrientationFilter
             using (var sw = File.AppendText(String.Format("CalibrationLog-{0:yyyy-MM-dd}.txt", DateTime.Now))) ;
 
             //Soft Iron Calculation.
-            // normalize so elements of vQuadratic is relatively large
-            vQuadratic *= Math.Pow(vQuadratic.Determinant(), 0);
+            // normalize so the determinant of vQuadratic is 1 and calibrated readings keep the
+            // mean semi-axis as their radius
+            vQuadratic *= Math.Pow(vQuadratic.Determinant(), -1.0 / 3.0);
 
             // compute the eigenvalues and eigenvectors
             var eigen = vQuadratic.Evd();

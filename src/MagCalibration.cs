@@ -338,10 +338,9 @@ namespace OrientationFilter
             // Least squares minimized error percentage [percent of average radius, E = 100*(1/n)*sum_i((||p_i-r||-R)/R)^2].
             FitErrorPercentage = 50.0 * Math.Sqrt(absMin / cmpX.Length) / (evaluate * evaluate);
 
-            // normalize so the quadratic matrix isn't just... some big number
-            // making all the matrix entries small, making some levels of precision
-            // impossible.
-            vQuadratic *= Math.Pow(vQuadratic.Determinant(), 0);
+            // normalize so the determinant of the quadratic matrix is 1, so the fitted
+            // surface maps onto a sphere whose radius is the mean semi-axis.
+            vQuadratic *= Math.Pow(vQuadratic.Determinant(), -1.0 / 3.0);
 
             // compute the eigenvalues and eigenvectors
             var eigen = vQuadratic.Evd();

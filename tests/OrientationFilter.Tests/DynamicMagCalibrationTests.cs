@@ -30,6 +30,8 @@ namespace OrientationFilter.Tests
 
             Samples.AssertCentre(calibration.OffsetMatrix.Column(0).ToArray());
             Assert.InRange(calibration.FitErrorPercentage, 0, 0.5);
+            // The quadric is normalised to determinant 1, so its square root has determinant 1.
+            Assert.Equal(1, calibration.WinvMatrix.Determinant(), 3);
             Assert.True(File.Exists($"CalibrationLog-{DateTime.Now:yyyy-MM-dd}.txt"));
 
             Matrix<double> offset = calibration.OffsetMatrix, matrix = calibration.WinvMatrix;

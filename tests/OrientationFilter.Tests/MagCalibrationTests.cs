@@ -30,6 +30,7 @@ namespace OrientationFilter.Tests
             Assert.InRange(calibration.FitErrorPercentage, 0, 0.5);
             double[] radii = CalibratedMagnitudes(routine, x, y, z);
             Assert.InRange(radii.Max() / radii.Min(), 1, 1.01);
+            Assert.Equal(Math.Pow(50 * 40 * 60, 1.0 / 3), radii.Average(), 0.3);
         }
 
         [Fact]

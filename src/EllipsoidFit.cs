@@ -43,7 +43,7 @@ namespace OrientationFilter
 
                 // The pseudo-inverse still yields a minimum-norm solution when BᵀB is singular,
                 // for instance when every sample has z = 0.
-                return ((Matrix<double>)((MathNet.Numerics.LinearAlgebra.Double.Matrix)sq).PseudoInverse() * temp);           // h = H^(-1)*B.'*I_mat
+                return sq.PseudoInverse() * temp;           // h = H^(-1)*B.'*I_mat
             }
             else if (dof == 6)
             {

@@ -408,7 +408,7 @@ namespace OrientationFilter
                 S22 = S.SubMatrix(6, 4, 6, 4);
 
             //S22 = S22^(-1)*S21
-            S22 = (Matrix<double>)((MathNet.Numerics.LinearAlgebra.Double.Matrix)S22).PseudoInverse() * S21;
+            S22 = S22.PseudoInverse() * S21;
 
             //Computing S*
             Matrix<double> temp = S11 - (S12 * S22);

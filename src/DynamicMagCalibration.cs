@@ -204,11 +204,11 @@ namespace OrientationFilter
             // compute the eigenvalues and eigenvectors
             var eigen = vQuadratic.Evd();
             // sqrt operations performed on eigen values
-            Matrix<double> martixD = eigen.D;
+            Matrix<double> matrixD = eigen.D;
             Matrix<double> matrixU = eigen.EigenVectors;
-            // matrixG is the same object as martixD, so the square roots below overwrite the
+            // matrixG is the same object as matrixD, so the square roots below overwrite the
             // eigenvalue matrix in place.
-            Matrix<double> matrixG = martixD;
+            Matrix<double> matrixG = matrixD;
             // Matrix Square Root operations:
             for (int i = 0; i < matrixG.RowCount; i++)
             {

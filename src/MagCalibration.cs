@@ -669,7 +669,7 @@ namespace OrientationFilter
         public double SpikeDetector()
         {
             //spike detection on components-wise data            
-            bool spikeSart = false;
+            bool spikeStart = false;
             // Scans interior samples for an absolute second difference above 75 on any axis. The
             // first hit opens a spike; a later hit closes it when the next sample is back within a
             // mean absolute 20 of the sample before the opening hit. Example: a hit at i = 10 sets
@@ -711,7 +711,7 @@ namespace OrientationFilter
                     // units.
                     if (diffComponents.Max() > 75)    //use 75% as threashold to detect spike start &/or stop
                     {
-                        if (!spikeSart)
+                        if (!spikeStart)
                         {
                             // The spike is taken to begin one sample after the hit, and the sample
                             // before the hit is kept as the level the signal should return to.
@@ -719,7 +719,7 @@ namespace OrientationFilter
                             preSpikeStatus[0] = this.mMx[i - 1];
                             preSpikeStatus[1] = this.mMy[i - 1];
                             preSpikeStatus[2] = this.mMz[i - 1];
-                            spikeSart = true;
+                            spikeStart = true;
 
                         }
                         else
@@ -746,7 +746,7 @@ namespace OrientationFilter
                                 }
                                 // replace this segment with the average of head and tail
                                 count += (spikeStopInd - spikeStartInd + 1);
-                                spikeSart = false;
+                                spikeStart = false;
                             }
                         }
                     }

@@ -414,20 +414,19 @@ namespace OrientationFilter
             Matrix<double> temp = S11 - (S12 * S22);
 
             //Compute C1 (inv(C1)*S*)
-            Matrix<double> C1Inv = MathNet.Numerics.LinearAlgebra.Double.Matrix.Build.Dense(6, 6);
-            // Despite its name this builds C1 itself, with −1 and 1 coupling the three
-            // squared-term coefficients and −4 on the three cross terms; the line after the block
-            // inverts it.
-            C1Inv[5, 5] = 0.0;
-            C1Inv[0, 0] = -1.0; C1Inv[1, 1] = -1.0; C1Inv[2, 2] = -1.0;
-            C1Inv[3, 3] = -4.0; C1Inv[4, 4] = -4.0; C1Inv[5, 5] = -4.0;
-            C1Inv[0, 1] = 1.0; C1Inv[1, 0] = 1.0;
-            C1Inv[0, 2] = 1.0; C1Inv[2, 0] = 1.0;
-            C1Inv[1, 2] = 1.0; C1Inv[2, 1] = 1.0;
+            Matrix<double> C1 = MathNet.Numerics.LinearAlgebra.Double.Matrix.Build.Dense(6, 6);
+            // −1 and 1 couple the three squared-term coefficients and −4 sits on the three cross
+            // terms; the line after the block inverts C1.
+            C1[5, 5] = 0.0;
+            C1[0, 0] = -1.0; C1[1, 1] = -1.0; C1[2, 2] = -1.0;
+            C1[3, 3] = -4.0; C1[4, 4] = -4.0; C1[5, 5] = -4.0;
+            C1[0, 1] = 1.0; C1[1, 0] = 1.0;
+            C1[0, 2] = 1.0; C1[2, 0] = 1.0;
+            C1[1, 2] = 1.0; C1[2, 1] = 1.0;
 
             // S11 − S12·S22⁻¹S21 is the scatter of the quadratic block once the linear and
             // constant terms are solved out, and C1⁻¹ turns S*u = λC1u into a plain eigenproblem.
-            temp = C1Inv.Inverse() * temp;
+            temp = C1.Inverse() * temp;
 
             var evdSol = temp.Evd();
             Matrix<double> mD = evdSol.D;

@@ -60,12 +60,12 @@ namespace OrientationFilter
                     mB[i, 4] = 2 * mx * mz;
                     mB[i, 5] = 2 * my * mz;
                 }
-                Matrix<double> temp = mB.Transpose() * mB;         // H = B.'*B
+                Matrix<double> sq = mB.Transpose() * mB;           // H = B.'*B
                 Matrix<double> mOnes = MathNet.Numerics.LinearAlgebra.Double.Matrix.Build.Dense(tx.Length, 1, 1.0);
-                Matrix<double> sq = mB.Transpose() * mOnes;        // sq = B.'*I_mat
+                Matrix<double> temp = mB.Transpose() * mOnes;      // temp = B.'*I_mat
                 // The plain inverse needs the six columns to be independent, which takes at least
                 // six well-spread samples.
-                return temp.Inverse() * sq;                 // h = H^(-1)*B.'*I_mat
+                return sq.Inverse() * temp;                 // h = H^(-1)*B.'*I_mat
             }
             return null;
         }

@@ -520,8 +520,7 @@ namespace OrientationFilter
         public double GetMagnetometerVariation(double[] tmpX, double[] tmpY, double[] tmpZ)
         {
             //This is the statistical spread measurement of the calibration function.
-            List<double> mXYZ = new List<double>();
-            mXYZ = tmpX.Select((t, i) => Math.Sqrt(t * t + tmpY[i] * tmpY[i] + tmpZ[i] * tmpZ[i])).ToList();
+            List<double> mXYZ = tmpX.Select((t, i) => Math.Sqrt(t * t + tmpY[i] * tmpY[i] + tmpZ[i] * tmpZ[i])).ToList();
             return (MathNet.Numerics.Statistics.Statistics.StandardDeviation(mXYZ) / MathNet.Numerics.Statistics.Statistics.Mean(mXYZ));
         }
 
@@ -636,9 +635,8 @@ namespace OrientationFilter
         /// </summary>
         public bool DetectOutliers()
         {
-            List<double> mXYZ = new List<double>();
-            mXYZ = this.mMx.Select((t, i) => Math.Sqrt(t * t + this.mMy[i] * this.mMy[i] + this.mMz[i] * this.mMz[i])).ToList();
-            double[] magMag = mXYZ.ToArray<double>();
+            List<double> mXYZ = this.mMx.Select((t, i) => Math.Sqrt(t * t + this.mMy[i] * this.mMy[i] + this.mMz[i] * this.mMz[i])).ToList();
+            double[] magMag = mXYZ.ToArray();
 
             double threshold = 2.6f;
             double sigma = threshold * MathNet.Numerics.Statistics.Statistics.StandardDeviation(magMag);
